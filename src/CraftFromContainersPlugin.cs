@@ -62,6 +62,12 @@ namespace WelsaVik
             YamalariUygula();
         }
 
+        private void OnDestroy()
+        {
+            // Removes every patch this plugin applied when the plugin is destroyed.
+            _harmony?.UnpatchAll(ModGUID);
+        }
+
         // ---------------------------------------------------------
         // YAMALARI UYGULA
         // ---------------------------------------------------------
