@@ -57,8 +57,7 @@ namespace UnityEngine
         /// </summary>
         public static void Destroy(Object obj)
         {
-            GameObject go = obj as GameObject;
-            List<Component> gone = go != null ? new List<Component>(go.m_components) : new List<Component> { (Component)obj };
+            List<Component> gone = obj is GameObject go ? new List<Component>(go.m_components) : new List<Component> { (Component)obj };
             obj.m_destroyed = true;
             foreach (Component c in gone)
             {
