@@ -99,7 +99,7 @@ public static class Program
             gui.m_craftButton.interactable, ColourName(clubName.color), ColourName(raftName.color));
     }
 
-    private static ItemDrop Item(string name, int maxQuality)
+    public static ItemDrop Item(string name, int maxQuality)
     {
         ItemDrop item = new ItemDrop();
         item.m_itemData.m_shared.m_name = name;
@@ -107,7 +107,7 @@ public static class Program
         return item;
     }
 
-    private static Piece.Requirement Req(ItemDrop item, int amount)
+    public static Piece.Requirement Req(ItemDrop item, int amount)
     {
         return new Piece.Requirement { m_resItem = item, m_amount = amount };
     }
@@ -115,7 +115,7 @@ public static class Program
     /// <summary>
     /// A built chest: a Piece with its network view and container.
     /// </summary>
-    private static Container Chest(string name, Vector3 position)
+    public static Container Chest(string name, Vector3 position)
     {
         GameObject go = new GameObject(name);
         go.transform.position = position;
@@ -127,7 +127,7 @@ public static class Program
     /// <summary>
     /// Gives the row a child holding a label of that name.
     /// </summary>
-    private static Text Label(Transform row, string name)
+    public static Text Label(Transform row, string name)
     {
         GameObject child = new GameObject(name);
         child.transform.parent = row;
