@@ -60,9 +60,7 @@ public class JobTests : SceneTest
     public void BuildCheck_CountsChestsWithTheStationInRange()
     {
         Chest(10f, 4);
-        Piece wall = new GameObject("wall").AddComponent<Piece>();
-        wall.m_resources = new[] { Program.Req(wood, 4) };
-        wall.m_craftingStation = workbench;
+        Piece wall = Wall(4, workbench);
         Assert.True(player.HaveRequirements(wall));
     }
 

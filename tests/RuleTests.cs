@@ -44,8 +44,7 @@ public class RuleTests : SceneTest
 
         Player other = new GameObject("Other").AddComponent<Player>();
         other.GetInventory().AddItem("$item_wood", 2);
-        Piece wall = new GameObject("wall").AddComponent<Piece>();
-        wall.m_resources = new[] { Program.Req(wood, 6) };
+        Piece wall = Wall(6, null);
         Assert.False(other.HaveRequirements(WoodRecipe(6), false, 1));
         Assert.False(other.HaveRequirements(new[] { Program.Req(wood, 6) }, false, 1));
         Assert.False(other.HaveRequirements(wall));
@@ -59,9 +58,7 @@ public class RuleTests : SceneTest
     {
         Chest(10f, 4);
         workbench.transform.position = new Vector3(25f, 0f, 0f);
-        Piece wall = new GameObject("wall").AddComponent<Piece>();
-        wall.m_resources = new[] { Program.Req(wood, 4) };
-        wall.m_craftingStation = workbench;
+        Piece wall = Wall(4, workbench);
         Assert.False(player.HaveRequirements(wall));
     }
 
@@ -179,8 +176,7 @@ public class RuleTests : SceneTest
             chest.GetInventory().AddItem("$item_off", 1);
             player.m_inShelter = true;
             player.m_currentStation = workbench;
-            Piece wall = new GameObject("wall").AddComponent<Piece>();
-            wall.m_resources = new[] { Program.Req(wood, 6) };
+            Piece wall = Wall(6, null);
             Hud hud = new GameObject("Hud").AddComponent<Hud>();
             Text hudRow = Program.Label(new GameObject("hud row").transform, "res_amount");
             hud.m_requirementItems = new[] { hudRow.transform.parent.gameObject };

@@ -58,6 +58,14 @@ public abstract class SceneTest : IDisposable
         return new Recipe { m_item = Program.Item("$item_thing", 1), m_resources = new[] { Program.Req(wood, amount) } };
     }
 
+    protected Piece Wall(int amount, CraftingStation station)
+    {
+        Piece wall = new GameObject("wall").AddComponent<Piece>();
+        wall.m_resources = new[] { Program.Req(wood, amount) };
+        wall.m_craftingStation = station;
+        return wall;
+    }
+
     protected static string Saved(Container chest)
     {
         return chest.GetComponent<ZNetView>().GetZDO().GetString("items");
