@@ -62,9 +62,11 @@ namespace WelsaVik
             YamalariUygula();
         }
 
+        /// <summary>
+        /// Removes every patch this plugin applied when Unity destroys it.
+        /// </summary>
         private void OnDestroy()
         {
-            // Removes every patch this plugin applied when the plugin is destroyed.
             _harmony?.UnpatchAll(ModGUID);
         }
 
