@@ -303,8 +303,9 @@ namespace WelsaVik
         }
 
         /// <summary>
-        /// Sums the item over every chest in the current list. These CountItems calls run on chest
-        /// inventories, which Postfix_CountItems leaves alone, so each term is a raw count.
+        /// Sums the item over every chest in the current list that this client owns, the same
+        /// chests SandiklardanEsyaDus takes from. These CountItems calls run on chest inventories,
+        /// which Postfix_CountItems leaves alone, so each term is a raw count.
         /// </summary>
         private static int SandiklardaEsyaSay(Player player, string ortakAd)
         {
@@ -313,6 +314,8 @@ namespace WelsaVik
             List<Container> sandiklar = CevredekiSandiklar(player);
             for (int i = 0; i < sandiklar.Count; i++)
             {
+                ZNetView zNet = sandiklar[i].GetComponentInParent<ZNetView>();
+                if (zNet == null || !zNet.IsValid() || !zNet.IsOwner()) continue;
                 Inventory inv = sandiklar[i].GetInventory();
                 if (inv != null) toplam += inv.CountItems(ortakAd, -1, true);
             }

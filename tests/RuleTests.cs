@@ -63,11 +63,12 @@ public class RuleTests : SceneTest
     }
 
     [Fact]
-    public void ChestsThisClientDoesNotOwnAreNeitherTakenFromNorSaved()
+    public void ChestsThisClientDoesNotOwnAreNeitherCountedTakenFromNorSaved()
     {
         Container foreign = Chest(10f, 5);
         foreign.GetComponent<ZNetView>().m_owner = false;
         Container owned = Chest(12f, 5);
+        Assert.False(player.HaveRequirements(new[] { Program.Req(wood, 6) }, false, 1));
         player.ConsumeResources(new[] { Program.Req(wood, 5) }, 1, -1);
         Assert.Equal((5, 0), (foreign.GetInventory().Count("$item_wood"), owned.GetInventory().Count("$item_wood")));
         Assert.Null(Saved(foreign));
