@@ -66,7 +66,8 @@ namespace WelsaVik
         private static bool _tuketimIci = false;
         /// <summary>
         /// Set around the chest summation in Postfix_CountItems so that any CountItems call reached
-        /// from inside it adds nothing further.
+        /// from inside it adds nothing further, and around the raw bag counts that chests are
+        /// added to.
         /// </summary>
         private static bool _sayimIci = false;
 
@@ -264,7 +265,10 @@ namespace WelsaVik
                 int miktar = r.GetAmount(qualityLevel);
                 if (miktar <= 0) continue;
                 string ad = r.m_resItem.m_itemData.m_shared.m_name;
-                int ustun = inv.CountItems(ad);
+                // Counted with _sayimIci set, so the CountItems postfix does not add chests that
+                // are summed next.
+                _sayimIci = true;
+                int ustun; try { ustun = inv.CountItems(ad); } finally { _sayimIci = false; }
                 int sandik = SandiklardaEsyaSay(player, ad);
                 if (ustun + sandik < miktar) return false;
             }
@@ -470,7 +474,8 @@ namespace WelsaVik
                 if (req == null || req.m_resItem == null) continue;
                 int gereken = req.GetAmount(1); if (gereken <= 0) continue;
                 string ad = req.m_resItem.m_itemData.m_shared.m_name;
-                int ustun = Player.m_localPlayer.GetInventory() != null ? Player.m_localPlayer.GetInventory().CountItems(ad) : 0;
+                _sayimIci = true;
+                int ustun; try { ustun = Player.m_localPlayer.GetInventory() != null ? Player.m_localPlayer.GetInventory().CountItems(ad) : 0; } finally { _sayimIci = false; }
                 int sandik = SandiklardaEsyaSay(Player.m_localPlayer, ad);
                 int toplam = ustun + sandik;
                 Transform rt = elRoot.transform.Find("res_amount");
