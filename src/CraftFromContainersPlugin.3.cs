@@ -336,9 +336,9 @@ namespace WelsaVik
                 MonoBehaviour mb = mbs[j];
                 if (mb == null) continue;
                 string typeName = mb.GetType().Name.ToLowerInvariant();
-                // Blink and flash effects are turned off because the game may start them for a
-                // shortfall the chests cover.
-                if (typeName.Contains("blink") || typeName.Contains("flash")) mb.enabled = false;
+                // Blink and flash effects are turned off when the chests cover the shortfall the
+                // game may start them for, and stay on while items are still missing.
+                if (typeName.Contains("blink") || typeName.Contains("flash")) mb.enabled = toplamMevcut < hedefMiktar;
             }
 
             Component[] comps = elementRoot.GetComponentsInChildren<Component>(true);
