@@ -179,10 +179,15 @@ namespace WelsaVik
         /// </summary>
         private static float _sonOgrenmeZamani = -10f;
         /// <summary>
-        /// Holds item names and "station:"-prefixed station names already taught; nothing here
-        /// removes entries, so each name is taught once per process.
+        /// Holds item names and "station:"-prefixed station names already taught; it is cleared
+        /// when another character becomes the local player, so each name is taught once per
+        /// character.
         /// </summary>
         private static readonly HashSet<string> _ogrenilenEsyalar = new HashSet<string>();
+        /// <summary>
+        /// The player the names in _ogrenilenEsyalar were taught to.
+        /// </summary>
+        private static Player _ogrenenOyuncu;
 
         private static List<Container> CevredekiSandiklar(Player player)
         {
@@ -252,6 +257,7 @@ namespace WelsaVik
             // Throttles the whole learning pass to once every 2 seconds.
             if (Time.time - _sonOgrenmeZamani < 2f) return;
             _sonOgrenmeZamani = Time.time;
+            if (_ogrenenOyuncu != __instance) { _ogrenilenEsyalar.Clear(); _ogrenenOyuncu = __instance; }
 
             List<Container> sandiklar = CevredekiSandiklar(__instance);
             bool eklendiMi = false;
