@@ -136,8 +136,8 @@ namespace WelsaVik
             MethodInfo miSetupReq = AccessTools.Method(typeof(InventoryGui), "SetupRequirement");
             if (miSetupReq != null) { try { _harmony.Patch(miSetupReq, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_SetupRequirement))); } catch { } }
 
-            MethodInfo miUpdRec = AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel");
-            if (miUpdRec != null) { try { _harmony.Patch(miUpdRec, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_UpdateRecipe))); } catch { } }
+            MethodInfo miUpdateCraft = AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel");
+            if (miUpdateCraft != null) { try { _harmony.Patch(miUpdateCraft, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_UpdateCraftingPanel))); } catch { } }
 
             MethodInfo miPieceInfo = AccessTools.Method(typeof(Hud), "SetupPieceInfo");
             if (miPieceInfo != null) { try { _harmony.Patch(miPieceInfo, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_SetupPieceInfo))); } catch { } }
@@ -388,7 +388,7 @@ namespace WelsaVik
         /// Runs after the crafting panel refresh. It re-enables the craft button when chests make
         /// the selected recipe affordable, and greys recipe names the player cannot afford.
         /// </summary>
-        static void Postfix_UpdateRecipe(InventoryGui __instance)
+        static void Postfix_UpdateCraftingPanel(InventoryGui __instance)
         {
             if (!ModAktif.Value || __instance == null || Player.m_localPlayer == null) return;
             if (!InventoryGui.IsVisible()) return;

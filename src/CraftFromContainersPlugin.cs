@@ -139,7 +139,7 @@ namespace WelsaVik
             if (miSetupReq != null) { try { _harmony.Patch(miSetupReq, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_SetupRequirement))); } catch { } }
 
             MethodInfo miUpdateCraft = AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel");
-            if (miUpdateCraft != null) { try { _harmony.Patch(miUpdateCraft, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_UpdateRecipe))); } catch { } }
+            if (miUpdateCraft != null) { try { _harmony.Patch(miUpdateCraft, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_UpdateCraftingPanel))); } catch { } }
 
             MethodInfo miSetupPiece = AccessTools.Method(typeof(Hud), "SetupPieceInfo");
             if (miSetupPiece != null) { try { _harmony.Patch(miSetupPiece, postfix: new HarmonyMethod(typeof(CraftFromContainersPlugin), nameof(Postfix_SetupPieceInfo))); } catch { } }
@@ -529,7 +529,7 @@ namespace WelsaVik
         }
 
         // Üretim düğmesini açar ve tarif listesindeki eksik malzemeli tariflerin isimlerini soluklaştırır
-        private static void Postfix_UpdateRecipe(InventoryGui __instance)
+        private static void Postfix_UpdateCraftingPanel(InventoryGui __instance)
         {
             if (!ModAktif.Value || __instance == null || Player.m_localPlayer == null) return;
             if (!InventoryGui.IsVisible()) return;
