@@ -374,7 +374,7 @@ namespace WelsaVik
             {
                 // The label may be a TextMeshPro or a legacy Text component, so it is looked up by
                 // type name and its text and color are set through reflection.
-                Component c = (Component)rt.GetComponent("TMP_Text") ?? (Component)rt.GetComponent<Text>();
+                Component c = rt.GetComponent("TMP_Text") ?? rt.GetComponent<Text>();
                 if (c != null)
                 {
                     PropertyInfo pText = c.GetType().GetProperty("text"); PropertyInfo pColor = c.GetType().GetProperty("color");
@@ -444,7 +444,7 @@ namespace WelsaVik
                     Transform nameT = el.transform.Find("name");
                     if (nameT != null)
                     {
-                        Component tmpC = (Component)nameT.GetComponent("TMP_Text") ?? (Component)nameT.GetComponent<Text>();
+                        Component tmpC = nameT.GetComponent("TMP_Text") ?? nameT.GetComponent<Text>();
                         if (tmpC != null)
                         {
                             PropertyInfo pColor = tmpC.GetType().GetProperty("color");
@@ -481,7 +481,7 @@ namespace WelsaVik
                 Transform rt = elRoot.transform.Find("res_amount");
                 if (rt != null)
                 {
-                    Component c = (Component)rt.GetComponent("TMP_Text") ?? (Component)rt.GetComponent<Text>();
+                    Component c = rt.GetComponent("TMP_Text") ?? rt.GetComponent<Text>();
                     if (c != null)
                     {
                         PropertyInfo pText = c.GetType().GetProperty("text"); PropertyInfo pColor = c.GetType().GetProperty("color");

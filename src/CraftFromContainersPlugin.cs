@@ -514,13 +514,13 @@ namespace WelsaVik
             if (amountTf != null)
             {
                 // Unity sürüm farklılıklarına çözüm: TMP_Text ya da Text olarak yakalama
-                Component textComponent = (Component)amountTf.GetComponent("TMP_Text")
-                                        ?? (Component)amountTf.GetComponent<UnityEngine.UI.Text>();
+                Component textComponent = amountTf.GetComponent("TMP_Text")
+                                        ?? amountTf.GetComponent<UnityEngine.UI.Text>();
 
                 if (textComponent != null)
                 {
-                    System.Reflection.PropertyInfo textProperty = textComponent.GetType().GetProperty("text");
-                    System.Reflection.PropertyInfo colorProperty = textComponent.GetType().GetProperty("color");
+                    PropertyInfo textProperty = textComponent.GetType().GetProperty("text");
+                    PropertyInfo colorProperty = textComponent.GetType().GetProperty("color");
 
                     if (textProperty != null) textProperty.SetValue(textComponent, string.Format("{0}/{1}", toplam, gerekli), null);
                     if (colorProperty != null) colorProperty.SetValue(textComponent, (toplam >= gerekli ? Color.white : Color.red), null);
@@ -601,12 +601,12 @@ namespace WelsaVik
                     Transform nameTf = guiElement.transform.Find("name");
                     if (nameTf != null)
                     {
-                        Component textComponent = (Component)nameTf.GetComponent("TMP_Text")
-                                                ?? (Component)nameTf.GetComponent<UnityEngine.UI.Text>();
+                        Component textComponent = nameTf.GetComponent("TMP_Text")
+                                                ?? nameTf.GetComponent<UnityEngine.UI.Text>();
 
                         if (textComponent != null)
                         {
-                            System.Reflection.PropertyInfo colorProperty = textComponent.GetType().GetProperty("color");
+                            PropertyInfo colorProperty = textComponent.GetType().GetProperty("color");
                             // Names of recipes with enough materials turn white and the rest a
                             // grey of 0.55.
                             if (colorProperty != null) colorProperty.SetValue(textComponent, (hasMaterials ? Color.white : new Color(0.55f, 0.55f, 0.55f, 1f)), null);
@@ -644,13 +644,13 @@ namespace WelsaVik
                 Transform tAmount = go.transform.Find("res_amount");
                 if (tAmount != null)
                 {
-                    Component textComponent = (Component)tAmount.GetComponent("TMP_Text")
-                                            ?? (Component)tAmount.GetComponent<UnityEngine.UI.Text>();
+                    Component textComponent = tAmount.GetComponent("TMP_Text")
+                                            ?? tAmount.GetComponent<UnityEngine.UI.Text>();
 
                     if (textComponent != null)
                     {
-                        System.Reflection.PropertyInfo textProperty = textComponent.GetType().GetProperty("text");
-                        System.Reflection.PropertyInfo colorProperty = textComponent.GetType().GetProperty("color");
+                        PropertyInfo textProperty = textComponent.GetType().GetProperty("text");
+                        PropertyInfo colorProperty = textComponent.GetType().GetProperty("color");
 
                         if (textProperty != null) textProperty.SetValue(textComponent, string.Format("{0}/{1}", toplam, gerekli), null);
                         if (colorProperty != null) colorProperty.SetValue(textComponent, (toplam >= gerekli ? Color.white : Color.red), null);
