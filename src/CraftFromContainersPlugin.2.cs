@@ -95,8 +95,7 @@ namespace WelsaVik
         /// </summary>
         private static void YamalariUygula()
         {
-            MethodInfo[] mBilinenler = typeof(Player).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            foreach (MethodInfo m in mBilinenler)
+            foreach (MethodInfo m in typeof(Player).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 if (m.Name == "HaveRequirements")
                 {
@@ -118,8 +117,7 @@ namespace WelsaVik
                 }
             }
 
-            MethodInfo[] mCons = typeof(Player).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            foreach (MethodInfo m in mCons)
+            foreach (MethodInfo m in typeof(Player).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 if (m.Name == "ConsumeResources")
                 {
@@ -237,11 +235,11 @@ namespace WelsaVik
                 c.GetComponent<ZNetView>()?.ClaimOwnership();
                 Inventory inv = c.GetInventory();
                 if (inv == null) continue;
-                int var = inv.CountItems(ortakAd);
-                if (var <= 0) continue;
+                int sahip = inv.CountItems(ortakAd);
+                if (sahip <= 0) continue;
                 // Example: needing 7, a chest holding 4 gives 4 and leaves 3; a next chest holding
                 // 5 gives 3 and the loop ends. Any shortfall after the last chest is not removed.
-                int sil = Mathf.Min(var, kalan);
+                int sil = Mathf.Min(sahip, kalan);
                 inv.RemoveItem(ortakAd, sil);
                 kalan -= sil;
                 // Saved once per chest touched, right after its removal.
@@ -367,8 +365,7 @@ namespace WelsaVik
             string ad = req.m_resItem.m_itemData.m_shared.m_name;
             // This CountItems call on the player's inventory passes through Postfix_CountItems,
             // which adds chest totals when the mod is active.
-            int ustun = player.GetInventory() != null ? player.GetInventory().CountItems(ad) : 0;
-            int toplam = ustun;
+            int toplam = player.GetInventory() != null ? player.GetInventory().CountItems(ad) : 0;
             Transform rt = elementRoot.Find("res_amount");
             if (rt != null)
             {

@@ -67,8 +67,7 @@ namespace WelsaVik
         private void YamalariUygula()
         {
             // Player.HaveRequirements patch - Recipe ve Requirement[] versiyonlari
-            var haveReqMethods = typeof(Player).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            foreach (var m in haveReqMethods)
+            foreach (var m in typeof(Player).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
                 // Only the bool-returning overloads are patched, and the postfix is chosen by the
                 // type of the first parameter.
